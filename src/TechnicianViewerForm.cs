@@ -155,8 +155,8 @@ namespace MeshAssistant
             // Card 2: Recent Connections History
             var cardRecent = new Panel
             {
-                Location = new Point(18, 286),
-                Size = new Size(424, 218),
+                Location = new Point(18, 328),
+                Size = new Size(424, 176),
                 BackColor = Color.FromArgb(30, 41, 59)
             };
 
@@ -183,7 +183,7 @@ namespace MeshAssistant
             pnlRecentList = new Panel
             {
                 Location = new Point(16, 34),
-                Size = new Size(392, 172),
+                Size = new Size(392, 130),
                 BackColor = Color.FromArgb(15, 23, 42),
                 AutoScroll = true
             };
@@ -474,7 +474,7 @@ namespace MeshAssistant
 
             // Re-organize UI Panels so they don't overlap!
             cardManual.Location = new Point(18, 94);
-            cardManual.Size = new Size(424, 186);
+            cardManual.Size = new Size(424, 224);
 
             pnlClientComputers = new Panel
             {

@@ -1,0 +1,105 @@
+using System;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MeshAssistant.Tests
+{
+    /// <summary>One UI thread with a message loop for all tests, as the program has.</summary>
+    public static class Ui
+    {
+        private static Form host;
+
+        public static T Run<T>(Func<T> action)
+        {
+            Start();
+            return (T)host.Invoke(action);
+        }
+
+        public static void Run(Action action)
+        {
+            Run<object>(() => { action(); return null; });
+        }
+
+        /// <summary>Waits until a form other than the given ones opens (a dialog or a message box).</summary>
+        public static Form WaitForForm(Func<Form, bool> match, int timeoutMs = 15000)
+        {
+            var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (DateTime.UtcNow < until)
+            {
+                Form found = Run(() => { foreach (Form f in Application.OpenForms) if (f != host && f.Visible && match(f)) return f; return null; });
+                if (found != null) return found;
+                Thread.Sleep(50);
+            }
+            throw new TimeoutException("no such window opened");
+        }
+
+        public static bool WaitUntil(Func<bool> condition, int timeoutMs = 15000)
+        {
+            var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (DateTime.UtcNow < until)
+            {
+                if (Run(condition)) return true;
+                Thread.Sleep(50);
+            }
+            return false;
+        }
+
+        /// <summary>The text a message box shows.</summary>
+        public static string MessageText(Form box)
+        {
+            for (Type t = box.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+                if (f != null) return (string)f.GetValue(box);
+            }
+            return box.Text;
+        }
+
+        public static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+        }
+
+        public static void Click(Button button)
+        {
+            Run(() => button.PerformClick());
+        }
+
+        /// <summary>Queues an action that may open a modal window, without waiting for it.</summary>
+        public static void Post(Action action)
+        {
+            Start();
+            host.BeginInvoke(action);
+        }
+
+        /// <summary>Removes everything the program keeps in the registry.</summary>
+        public static void ResetRegistry()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(LanbetraSettings.RegistrySubKey, false);
+            LanbetraSettings.StartWithWindows = false;
+        }
+
+        private static void Start()
+        {
+            lock (typeof(Ui))
+            {
+                if (host != null) return;
+                var ready = new ManualResetEvent(false);
+                var thread = new Thread(() =>
+                {
+                    host = new Form { ShowInTaskbar = false, Opacity = 0 };
+                    host.Load += (s, e) => ready.Set();
+                    Application.Run(host);
+                }) { IsBackground = true };
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.Start();
+                ready.WaitOne();
+            }
+        }
+    }
+}
