@@ -497,7 +497,7 @@ namespace MeshAssistant
             pnlClientComputers.Controls.Add(pnlList);
             mainPanel.Controls.Add(pnlClientComputers);
 
-            LoadRemoteClients();
+            this.Load += (s, ev) => LoadRemoteClients(); // the list is dropped unless the combo box has its handle
         }
 
         private void OnClientSelectionChanged(Panel cardManual)
@@ -531,7 +531,7 @@ namespace MeshAssistant
                         var resp = ser.Deserialize<Dictionary<string, object>>(json);
                         if (resp != null && resp.ContainsKey("data"))
                         {
-                            var list = resp["data"] as object[];
+                            var list = resp["data"] as object[] ?? (resp["data"] as System.Collections.ArrayList)?.ToArray(); // Mono's serializer gives ArrayList
                             if (list != null)
                             {
                                 var clients = new List<Dictionary<string, object>>();
@@ -592,7 +592,7 @@ namespace MeshAssistant
                             var r = resp["data"] as Dictionary<string, object>;
                             if (r != null)
                             {
-                                var compsArr = r.ContainsKey("computers") ? r["computers"] as object[] : null;
+                                var compsArr = r.ContainsKey("computers") ? r["computers"] as object[] ?? (r["computers"] as System.Collections.ArrayList)?.ToArray() : null;
                                 if (compsArr == null) compsArr = new object[0];
 
                                 if (!pnlList.IsDisposed && pnlList.IsHandleCreated)

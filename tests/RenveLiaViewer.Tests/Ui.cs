@@ -65,6 +65,34 @@ namespace MeshAssistant.Tests
             return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
         }
 
+        /// <summary>The first control under root, at any depth, that matches.</summary>
+        public static T Find<T>(Control root, Func<T, bool> match) where T : Control
+        {
+            foreach (Control child in root.Controls)
+            {
+                T found = child as T;
+                if (found != null && match(found)) return found;
+                found = Find(child, match);
+                if (found != null) return found;
+            }
+            return null;
+        }
+
+        /// <summary>Waits for a message box and closes it with the given answer; returns its text.</summary>
+        public static string AnswerMessage(DialogResult answer = DialogResult.OK)
+        {
+            Form box = WaitForForm(f => f.GetType().Name == "MessageBoxForm");
+            string text = MessageText(box);
+            Run(() => box.DialogResult = answer);
+            return text;
+        }
+
+        /// <summary>A click on a control that has no PerformClick, such as a panel row.</summary>
+        public static void RaiseClick(Control control)
+        {
+            Run(() => typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty }));
+        }
+
         public static void Click(Button button)
         {
             Run(() => button.PerformClick());
