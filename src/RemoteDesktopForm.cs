@@ -460,7 +460,9 @@ namespace MeshAssistant
                         Rectangle area = new Rectangle(msg.X, msg.Y, tile.Width, tile.Height);
                         using (Graphics g = Graphics.FromImage(frame))
                         {
-                            g.CompositingMode = CompositingMode.SourceCopy;
+                            // No SourceCopy here: under Mono's libgdiplus it copies the decoded JPEG's empty
+                            // alpha byte and the frame then paints as transparent. JPEG tiles are opaque, so
+                            // the default SourceOver draws the same pixels.
                             g.InterpolationMode = InterpolationMode.NearestNeighbor;
                             g.DrawImage(tile, area);
                         }

@@ -32,9 +32,11 @@ namespace MeshAssistant
 
             var panel = new SupportPanel(port, relayPort, ownId, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "customers.json"));
             panel.SessionPending += s => Console.WriteLine("Pedido de acesso à sessão " + s.Id + " (" + s.TargetId + "). Aceitar? s = sim, n = não");
-            panel.SessionEnded += s => Console.WriteLine("Sessão " + s.Id + " encerrada.");
+            var computer = new CustomerComputer(Environment.MachineName + " (ID " + ownId + ")");
+            panel.SessionEnded += s => { Console.WriteLine("Sessão " + s.Id + " encerrada."); computer.EndSession(s); };
             panel.Start();
-            Console.WriteLine("Painel de suporte (stand-in) em http://localhost:" + port + "/ — ID deste computador: " + ownId);
+            new Relay(relayPort, panel, computer).Start();
+            Console.WriteLine("Painel de suporte (stand-in) em http://localhost:" + port + "/, relay em ws://127.0.0.1:" + relayPort + "/ — ID deste computador: " + ownId);
 
             string line;
             while ((line = Console.ReadLine()) != null)
@@ -47,8 +49,19 @@ namespace MeshAssistant
                     panel.SetState(pending, command == "s" ? "APPROVED" : "REJECTED");
                     Console.WriteLine(command == "s" ? "Acesso aceito." : "Acesso recusado.");
                 }
+                else if (command == "d")
+                {
+                    computer.DropLinks();
+                    Console.WriteLine("Link do relay derrubado.");
+                }
+                else if (command == "e")
+                {
+                    BrokerSession linked = computer.LinkedSession();
+                    if (linked == null) Console.WriteLine("Nenhuma sessão em andamento.");
+                    else panel.SetState(linked, "ENDED");
+                }
                 else if (command == "q") break;
-                else if (command.Length > 0) Console.WriteLine("Comandos: s aceita, n recusa, q sai.");
+                else if (command.Length > 0) Console.WriteLine("Comandos: s aceita, n recusa, d derruba o link, e encerra a sessão, q sai.");
             }
             // Without a console (stdin closed) the stand-in keeps serving until it is stopped.
             if (line == null) System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);

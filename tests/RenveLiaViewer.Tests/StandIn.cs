@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using System.Net.Sockets;
 using Xunit;
 
 namespace MeshAssistant.Tests
@@ -26,6 +28,10 @@ namespace MeshAssistant.Tests
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
             process.BeginOutputReadLine();
             WaitForLine("Painel de suporte");
+            // The viewer gives its probe of port 3100 only 600 ms; the first connect of a fresh
+            // Mono process takes longer, so this one warms the same path up.
+            using (var probe = new TcpClient())
+                probe.EndConnect(probe.BeginConnect("127.0.0.1", 3100, null, null));
         }
 
         /// <summary>A line typed at the stand-in's console, as the customer would.</summary>
@@ -33,6 +39,23 @@ namespace MeshAssistant.Tests
         {
             process.StandardInput.WriteLine(command);
             process.StandardInput.Flush();
+        }
+
+        /// <summary>A test's fresh start: settings with the unattended password "s3nha", and only
+        /// what the stand-in prints from now on.</summary>
+        public void Reset()
+        {
+            string line;
+            while (lines.TryTake(out line)) { }
+            Ui.ResetRegistry();
+            LanbetraSettings.UnattendedAccessEnabled = true;
+            LanbetraSettings.SetUnattendedPassword("s3nha");
+        }
+
+        /// <summary>Closes the viewer windows a test left open; the open sessions end with them.</summary>
+        public static void CloseViewers()
+        {
+            Ui.Run(() => { foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f is RemoteDesktopForm || f is TechnicianViewerForm).ToList()) f.Close(); });
         }
 
         public string WaitForLine(string part, int timeoutMs = 20000)

@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -35,7 +37,7 @@ namespace MeshAssistant.Tests
                 if (found != null) return found;
                 Thread.Sleep(50);
             }
-            throw new TimeoutException("no such window opened");
+            throw new TimeoutException("no such window opened; open: " + Run(() => string.Join(" / ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + ":" + MessageText(f) + ":" + f.Visible))));
         }
 
         public static bool WaitUntil(Func<bool> condition, int timeoutMs = 15000)
@@ -65,6 +67,11 @@ namespace MeshAssistant.Tests
             return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
         }
 
+        public static object Call(object owner, string name, params object[] args)
+        {
+            return owner.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(owner, args);
+        }
+
         /// <summary>The first control under root, at any depth, that matches.</summary>
         public static T Find<T>(Control root, Func<T, bool> match) where T : Control
         {
@@ -87,10 +94,10 @@ namespace MeshAssistant.Tests
             return text;
         }
 
-        /// <summary>A click on a control that has no PerformClick, such as a panel row.</summary>
-        public static void RaiseClick(Control control)
+        /// <summary>Raises a control's event as the user's click, mouse or wheel would (OnClick, OnMouseDown, ...).</summary>
+        public static void Raise(Control control, string method, EventArgs args)
         {
-            Run(() => typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty }));
+            Run(() => typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { args }));
         }
 
         public static void Click(Button button)
@@ -117,6 +124,17 @@ namespace MeshAssistant.Tests
             lock (typeof(Ui))
             {
                 if (host != null) return;
+                // Mono's X input method crashes now and then in XCreateIC under Xvfb.
+                Environment.SetEnvironmentVariable("MONO_WINFORMS_XIM_STYLE", "disabled");
+                // Under a bare Xvfb, Mono has no active window and key presses never reach a form's
+                // message filter; a window manager gives it one. Where one already runs, openbox exits.
+                try
+                {
+                    Process wm = Process.Start(new ProcessStartInfo("openbox") { UseShellExecute = false, RedirectStandardError = true });
+                    AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { wm.Kill(); } catch (Exception) { } };
+                    Thread.Sleep(500);
+                }
+                catch (Exception) { }
                 var ready = new ManualResetEvent(false);
                 var thread = new Thread(() =>
                 {
@@ -127,6 +145,9 @@ namespace MeshAssistant.Tests
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.Start();
                 ready.WaitOne();
+                // Under Mono the first form shown after the host loses the BeginInvoke calls made to
+                // it soon after; a throwaway form takes that place.
+                Run(() => { var first = new Form { ShowInTaskbar = false }; first.Show(); first.Close(); });
             }
         }
     }

@@ -15,15 +15,13 @@ namespace MeshAssistant.Tests
         public ViewerPanelTests(StandIn standIn)
         {
             this.standIn = standIn;
-            Ui.ResetRegistry();
-            LanbetraSettings.UnattendedAccessEnabled = true;
-            LanbetraSettings.SetUnattendedPassword("s3nha");
+            standIn.Reset();
             form = Ui.Run(() => { var f = new TechnicianViewerForm(new string[0]); f.Show(); return f; });
         }
 
         public void Dispose()
         {
-            Ui.Run(() => { foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f is RemoteDesktopForm || f is TechnicianViewerForm).ToList()) f.Close(); });
+            StandIn.CloseViewers();
         }
 
         private Button ConnectButton { get { return Ui.Field<Button>(form, "btnConnect"); } }
@@ -38,7 +36,7 @@ namespace MeshAssistant.Tests
             Ui.Post(() => ConnectButton.PerformClick());
         }
 
-        private static RemoteDesktopForm WaitForRemoteScreen(string title)
+        internal static RemoteDesktopForm WaitForRemoteScreen(string title)
         {
             return (RemoteDesktopForm)Ui.WaitForForm(f => f is RemoteDesktopForm && f.Text == "RenveLia — " + title);
         }
@@ -90,7 +88,7 @@ namespace MeshAssistant.Tests
             Assert.Equal(2, Ui.Run(() => list.Controls.OfType<Panel>().Count()));
 
             Ui.Run(() => Ui.Field<TextBox>(form, "txtTargetId").Text = "");
-            Ui.RaiseClick(row("Computador 987 654 321"));
+            Ui.Raise(row("Computador 987 654 321"), "OnClick", EventArgs.Empty);
             Assert.Equal("987 654 321", Ui.Run(() => Ui.Field<TextBox>(form, "txtTargetId").Text));
 
             Ui.Post(() => Ui.Find<Button>(row("Computador 987 654 321"), b => b.Text == "✎").PerformClick());
