@@ -115,24 +115,23 @@ namespace MeshAssistant
 
         private static int ReadInt(string name, int fallback)
         {
-            try
-            {
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RegistrySubKey, false))
-                {
-                    object v = key != null ? key.GetValue(name) : null;
-                    return v is int ? (int)v : fallback;
-                }
-            }
-            catch (Exception) { return fallback; }
+            object v = ReadValue(name);
+            return v is int ? (int)v : fallback;
         }
 
         private static string ReadString(string name)
+        {
+            return ReadValue(name) as string;
+        }
+
+        /// <summary>The stored value, or null when the key, the value or the registry is missing.</summary>
+        private static object ReadValue(string name)
         {
             try
             {
                 using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RegistrySubKey, false))
                 {
-                    return key != null ? key.GetValue(name) as string : null;
+                    return key != null ? key.GetValue(name) : null;
                 }
             }
             catch (Exception) { return null; }

@@ -21,6 +21,8 @@ namespace MeshAssistant
     {
         /// <summary>Monitors 1 and 2, of different sizes.</summary>
         private static readonly Size[] Monitors = { new Size(1024, 600), new Size(800, 480) };
+        private static readonly Font font = new Font("DejaVu Sans", 12F);
+        private static readonly Font big = new Font("DejaVu Sans", 28F, FontStyle.Bold);
         private readonly object sync = new object();
         private readonly string name;
         private readonly StringBuilder typed = new StringBuilder();
@@ -104,8 +106,6 @@ namespace MeshAssistant
             Size size = Monitors[monitor - 1];
             using (var bitmap = new Bitmap(size.Width, size.Height, size.Width * 4, PixelFormat.Format32bppRgb, bits))
             using (Graphics g = Graphics.FromImage(bitmap))
-            using (var font = new Font("DejaVu Sans", 12F))
-            using (var big = new Font("DejaVu Sans", 28F, FontStyle.Bold))
             lock (sync)
             {
                 g.Clear(monitor == 1 ? Color.FromArgb(0, 90, 158) : Color.FromArgb(20, 110, 80));

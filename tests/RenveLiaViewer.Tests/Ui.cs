@@ -30,13 +30,9 @@ namespace MeshAssistant.Tests
         /// <summary>Waits until a form other than the given ones opens (a dialog or a message box).</summary>
         public static Form WaitForForm(Func<Form, bool> match, int timeoutMs = 15000)
         {
-            var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-            while (DateTime.UtcNow < until)
-            {
-                Form found = Run(() => { foreach (Form f in Application.OpenForms) if (f != host && f.Visible && match(f)) return f; return null; });
-                if (found != null) return found;
-                Thread.Sleep(50);
-            }
+            Form found = null;
+            if (WaitUntil(() => (found = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != host && f.Visible && match(f))) != null, timeoutMs))
+                return found;
             throw new TimeoutException("no such window opened; open: " + Run(() => string.Join(" / ", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + ":" + MessageText(f) + ":" + f.Visible))));
         }
 
