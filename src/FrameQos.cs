@@ -96,7 +96,7 @@ namespace MeshAssistant
                 smoothedDelayMs = smoothedDelayMs < 0 ? delayMs : smoothedDelayMs * 0.75 + delayMs * 0.25;
                 // The minimum is the uncongested round trip; growth above it is the observed
                 // backlog, so pressure reflects queueing instead of link geography.
-                baselineDelayMs = baselineDelayMs < 0 || delayMs < baselineDelayMs ? delayMs : Math.Min(delayMs, baselineDelayMs + 2.0);
+                baselineDelayMs = baselineDelayMs < 0 || delayMs < baselineDelayMs ? delayMs : baselineDelayMs;
                 ackedSequence = sequence;
                 lastAckTicks = now;
             }

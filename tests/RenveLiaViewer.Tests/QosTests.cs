@@ -58,6 +58,15 @@ namespace MeshAssistant.Tests
             qos.GetQuality(0.0, out quality, out refine);
             Assert.Equal(35, quality);
             Assert.Equal(66, qos.TargetIntervalMs(true));
+            // A backlog that lasts over many acks keeps the pressure up.
+            for (int round = 0; round < 3; round++)
+            {
+                uint first = qos.NextSequence();
+                for (int i = 1; i < 55; i++) qos.NextSequence();
+                Thread.Sleep(300);
+                for (uint sequence = first; sequence < first + 55; sequence++) qos.OnAck(sequence);
+            }
+            Assert.Equal(2, qos.Pressure);
         }
 
         [Fact]
