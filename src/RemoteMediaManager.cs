@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace MeshAssistant
@@ -80,12 +81,17 @@ namespace MeshAssistant
                 currentPos.X -= offset.X;
                 currentPos.Y -= offset.Y;
 
-                Cursor currentCursor = Cursor.Current;
-                if (currentCursor != null)
+                // Cursor.Current is only this application's cursor; GetCursorInfo gives the shape
+                // on screen, drawn at its own size with its hotspot on the mapped point.
+                CURSORINFO info = new CURSORINFO { cbSize = Marshal.SizeOf(typeof(CURSORINFO)) };
+                ICONINFO icon;
+                if (GetCursorInfo(ref info) && GetIconInfo(info.hCursor, out icon))
                 {
-                    // Drawn at the cursor's own size, with its top-left corner at the mapped
-                    // point.
-                    currentCursor.Draw(g, new Rectangle(currentPos, currentCursor.Size));
+                    if (icon.hbmMask != IntPtr.Zero) DeleteObject(icon.hbmMask);
+                    if (icon.hbmColor != IntPtr.Zero) DeleteObject(icon.hbmColor);
+                    IntPtr hdc = g.GetHdc();
+                    try { DrawIconEx(hdc, currentPos.X - icon.xHotspot, currentPos.Y - icon.yHotspot, info.hCursor, 0, 0, 0, IntPtr.Zero, DI_NORMAL); }
+                    finally { g.ReleaseHdc(hdc); }
                 }
             }
             catch (Exception)
@@ -166,5 +172,31 @@ namespace MeshAssistant
         {
             Optimizer.Reset();
         }
+
+        private const int DI_NORMAL = 0x0003;
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct CURSORINFO
+        {
+            public int cbSize;
+            public int flags;
+            public IntPtr hCursor;
+            public Point ptScreenPos;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct ICONINFO
+        {
+            public bool fIcon;
+            public int xHotspot;
+            public int yHotspot;
+            public IntPtr hbmMask;
+            public IntPtr hbmColor;
+        }
+
+        [DllImport("user32.dll")] private static extern bool GetCursorInfo(ref CURSORINFO info);
+        [DllImport("user32.dll")] private static extern bool GetIconInfo(IntPtr hIcon, out ICONINFO info);
+        [DllImport("user32.dll")] private static extern bool DrawIconEx(IntPtr hDc, int x, int y, IntPtr hIcon, int width, int height, int step, IntPtr brush, int flags);
+        [DllImport("gdi32.dll")] private static extern bool DeleteObject(IntPtr hObject);
     }
 }
