@@ -395,7 +395,7 @@ namespace MeshAssistant
         {
             // Console messages are JSON text that the relay framed as binary.
             if (len > 0 && data[0] == (byte)'{') { Socket_OnText(Encoding.UTF8.GetString(data, 0, len)); return; }
-            bytesInWindow += len;
+            System.Threading.Interlocked.Add(ref bytesInWindow, len);
             KvmMessage msg = KvmProtocol.Parse(data, len);
             if (msg == null) return;
             switch (msg.Command)
@@ -420,7 +420,7 @@ namespace MeshAssistant
 
                 case 90: // end of frame
                     socket.SendBinary(KvmProtocol.FrameAck(msg.Sequence), 0, 8);
-                    framesInWindow++;
+                    System.Threading.Interlocked.Increment(ref framesInWindow);
                     lastDelayMs = msg.DelayMs;
                     break;
 
@@ -518,10 +518,9 @@ namespace MeshAssistant
             if (now - lastStatsAt < 1000) return;
             double seconds = (now - lastStatsAt) / 1000.0;
             lastStatsAt = now;
-            int qps = (int)Math.Round(framesInWindow / seconds);
-            double mbps = bytesInWindow * 8.0 / seconds / 1000000.0;
-            framesInWindow = 0;
-            bytesInWindow = 0;
+            // The receive thread keeps counting; each count is taken and zeroed in one step.
+            int qps = (int)Math.Round(System.Threading.Interlocked.Exchange(ref framesInWindow, 0) / seconds);
+            double mbps = System.Threading.Interlocked.Exchange(ref bytesInWindow, 0) * 8.0 / seconds / 1000000.0;
             lblStats.Text = connected
                 ? qps + " qps · " + (lastDelayMs < 0 ? "-- ms" : lastDelayMs + " ms") + " · " + mbps.ToString("0.0") + " Mb/s"
                 : "";
