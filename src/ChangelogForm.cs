@@ -162,7 +162,7 @@ namespace MeshAssistant
         {
             string target = "http://localhost:3100/versoes";
             bool localUp = false;
-            try
+            if (LanbetraSettings.LocalPanelEnabled) try
             {
                 using (TcpClient tc = new TcpClient())
                 {
@@ -172,6 +172,8 @@ namespace MeshAssistant
                     bool success = result.AsyncWaitHandle.WaitOne(800);
                     if (success)
                     {
+                        // The wait also ends when the connect is refused; EndConnect then throws.
+                        tc.EndConnect(result);
                         localUp = true;
                     }
                 }
@@ -183,7 +185,7 @@ namespace MeshAssistant
 
             if (!localUp)
             {
-                // The public panel is used when the probe times out or throws.
+                // The public panel is used when the local panel is off, or the probe times out or throws.
                 target = "https://suporte.example/versoes";
             }
 

@@ -6,7 +6,7 @@ namespace MeshAssistant
     public static class LanbetraSecurity
     {
         /// <summary>
-        /// Central de suporte na web. ResolveSmartUrl troca o host pelo painel local quando ele responde.
+        /// Central de suporte na web. ResolveSmartUrl troca o host pelo painel local quando ele está ativado nas configurações e responde.
         /// </summary>
         public const string ViewerDashboardUrl = "https://suporte.remote-help.example/";
     }

@@ -52,6 +52,14 @@ namespace MeshAssistant
             set { WriteValue("DebugMode", value ? 1 : 0, RegistryValueKind.DWord); }
         }
 
+        /// <summary>Painel de suporte local (desenvolvimento) em 127.0.0.1:3100; desligado, o viewer
+        /// só usa a central pública, seja qual for o processo que escute nessa porta.</summary>
+        public static bool LocalPanelEnabled
+        {
+            get { return ReadInt("LocalPanelEnabled", 0) != 0; }
+            set { WriteValue("LocalPanelEnabled", value ? 1 : 0, RegistryValueKind.DWord); }
+        }
+
         public static bool StartWithWindows
         {
             get

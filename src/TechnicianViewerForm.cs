@@ -411,12 +411,15 @@ namespace MeshAssistant
         {
             if (string.IsNullOrEmpty(originalUrl)) return originalUrl;
             bool localActive = false;
-            try
+            // Only a local panel turned on in the settings is used. A refused connect also ends
+            // the wait, so EndConnect tells whether it answered.
+            if (LanbetraSettings.LocalPanelEnabled) try
             {
                 using (var tc = new TcpClient())
                 {
                     var iar = tc.BeginConnect("127.0.0.1", 3100, null, null);
                     localActive = iar.AsyncWaitHandle.WaitOne(600);
+                    if (localActive) tc.EndConnect(iar);
                 }
             }
             catch (Exception) { localActive = false; }
@@ -571,7 +574,6 @@ namespace MeshAssistant
             var pnlList = pnlClientComputers.Controls["pnlClientCompList"] as Panel;
             if (pnlList == null) return;
 
-            pnlList.SuspendLayout();
             pnlList.Controls.Clear();
 
             string custId = client != null && client.ContainsKey("id") ? client["id"].ToString() : "";
@@ -599,6 +601,8 @@ namespace MeshAssistant
                                 {
                                     pnlList.BeginInvoke(new Action(() =>
                                     {
+                                        // Suspended here, where both branches resume it.
+                                        pnlList.SuspendLayout();
                                         pnlList.Controls.Clear();
                                         if (compsArr.Length == 0)
                                         {
@@ -721,14 +725,16 @@ namespace MeshAssistant
 
                 if (prompt.ShowDialog(this) == DialogResult.OK)
                 {
+                    // Read on the UI thread, before the dialog is disposed.
+                    string label = txtLabel.Text.Trim(), hostname = txtHost.Text.Trim();
                     Task.Run(() => {
                         try
                         {
                             string url = ResolveSmartUrl("https://suporte.remote-help.example/api/customers/" + Uri.EscapeDataString(custId) + "/computers");
                             var ser = new JavaScriptSerializer();
                             var reqObj = new Dictionary<string, object> {
-                                { "label", txtLabel.Text.Trim() },
-                                { "hostname", txtHost.Text.Trim() },
+                                { "label", label },
+                                { "hostname", hostname },
                                 { "osFamily", "windows" },
                                 { "osVersion", "Windows" }
                             };
@@ -744,7 +750,11 @@ namespace MeshAssistant
                                 this.BeginInvoke(new Action(() => RenderClientComputersList(client)));
                             }
                         }
-                        catch { }
+                        catch (Exception ex)
+                        {
+                            if (!this.IsDisposed && this.IsHandleCreated)
+                                this.BeginInvoke(new Action(() => MessageBox.Show("Falha ao cadastrar o equipamento: " + ex.Message, "RenveLia Viewer", MessageBoxButtons.OK, MessageBoxIcon.Error)));
+                        }
                     });
                 }
             }

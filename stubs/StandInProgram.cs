@@ -36,6 +36,8 @@ namespace MeshAssistant
             panel.SessionEnded += s => { Console.WriteLine("Sessão " + s.Id + " encerrada."); computer.EndSession(s); };
             panel.Start();
             new Relay(relayPort, panel, computer).Start();
+            // This user's viewer uses a panel on port 3100 only while its setting says so.
+            LanbetraSettings.LocalPanelEnabled = true;
             Console.WriteLine("Painel de suporte (stand-in) em http://localhost:" + port + "/, relay em ws://127.0.0.1:" + relayPort + "/ — ID deste computador: " + ownId);
 
             string line;

@@ -41,13 +41,14 @@ namespace MeshAssistant.Tests
             process.StandardInput.Flush();
         }
 
-        /// <summary>A test's fresh start: settings with the unattended password "s3nha", and only
+        /// <summary>A test's fresh start: the local panel on, the unattended password "s3nha", and only
         /// what the stand-in prints from now on.</summary>
         public void Reset()
         {
             string line;
             while (lines.TryTake(out line)) { }
             Ui.ResetRegistry();
+            LanbetraSettings.LocalPanelEnabled = true;
             LanbetraSettings.UnattendedAccessEnabled = true;
             LanbetraSettings.SetUnattendedPassword("s3nha");
         }
@@ -69,7 +70,7 @@ namespace MeshAssistant.Tests
 
         public void Dispose()
         {
-            try { process.Kill(); } catch (Exception) { }
+            try { process.Kill(); process.WaitForExit(); } catch (Exception) { }
         }
     }
 

@@ -42,6 +42,20 @@ namespace MeshAssistant.Tests
         }
 
         [Fact]
+        public void TheViewerOpensWithTheWholeConnectButtonInsideItsCard()
+        {
+            Ui.Run(() =>
+            {
+                Control card = ConnectButton.Parent;
+                Control recent = Ui.Field<Panel>(form, "pnlRecentList").Parent;
+                Assert.True(ConnectButton.Visible);
+                Assert.True(card.ClientRectangle.Contains(ConnectButton.Bounds), "Conectar is cut by its card");
+                Assert.False(card.Bounds.IntersectsWith(recent.Bounds), "the cards overlap");
+                Assert.Equal("Conectar ao Computador", ConnectButton.Text);
+            });
+        }
+
+        [Fact]
         public void TheRightUnattendedPasswordIsApprovedAtOnce()
         {
             Connect("123 456 789", "s3nha");

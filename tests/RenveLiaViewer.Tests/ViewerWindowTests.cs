@@ -1,28 +1,32 @@
-using System.Drawing;
-using System.Windows.Forms;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 namespace MeshAssistant.Tests
 {
     public class ViewerWindowTests
     {
-        [Fact]
-        public void TheViewerOpensWithTheWholeConnectButtonInsideItsCard()
+        private static string Resolve(string url)
         {
-            Ui.Run(() =>
+            return (string)typeof(TechnicianViewerForm).GetMethod("ResolveSmartUrl", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, new object[] { url });
+        }
+
+        [Fact]
+        public void PanelAddressesGoToPort3100OnlyWhileTheLocalPanelIsOnAndAnswers()
+        {
+            const string customers = "https://suporte.remote-help.example/api/customers";
+            Ui.ResetRegistry();
+            LanbetraSettings.LocalPanelEnabled = true;
+            Assert.Equal(customers, Resolve(customers));
+            var listener = new TcpListener(IPAddress.Loopback, 3100);
+            listener.Start();
+            try
             {
-                using (var form = new TechnicianViewerForm(new string[0]))
-                {
-                    form.Show();
-                    Button connect = Ui.Field<Button>(form, "btnConnect");
-                    Control card = connect.Parent;
-                    Control recent = Ui.Field<Panel>(form, "pnlRecentList").Parent;
-                    Assert.True(connect.Visible);
-                    Assert.True(card.ClientRectangle.Contains(connect.Bounds), "Conectar is cut by its card");
-                    Assert.False(card.Bounds.IntersectsWith(recent.Bounds), "the cards overlap");
-                    Assert.Equal("Conectar ao Computador", connect.Text);
-                }
-            });
+                Assert.Equal("http://localhost:3100/api/customers", Resolve(customers));
+                LanbetraSettings.LocalPanelEnabled = false;
+                Assert.Equal(customers, Resolve(customers));
+            }
+            finally { listener.Stop(); }
         }
     }
 }
