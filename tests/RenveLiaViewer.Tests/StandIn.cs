@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Linq;
 using System.Windows.Forms;
-using System.Net.Sockets;
+using System.Reflection;
 using Xunit;
 
 namespace MeshAssistant.Tests
@@ -28,10 +28,19 @@ namespace MeshAssistant.Tests
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
             process.BeginOutputReadLine();
             WaitForLine("Painel de suporte");
-            // The viewer gives its probe of port 3100 only 600 ms; the first connect of a fresh
-            // Mono process takes longer, so this one warms the same path up.
-            using (var probe = new TcpClient())
-                probe.EndConnect(probe.BeginConnect("127.0.0.1", 3100, null, null));
+            // The viewer gives its probe of port 3100 only 600 ms, and a probe missed it now and then
+            // in the first seconds after the stand-in started (then the viewer falls back to the
+            // public panel). The viewer's own probe runs here until it finds the panel, for 3 s at least.
+            LanbetraSettings.LocalPanelEnabled = true;
+            var watch = Stopwatch.StartNew();
+            while (ResolvePanelUrl("https://suporte.remote-help.example/") != "http://localhost:3100/" && watch.ElapsedMilliseconds < 20000) { }
+            while (watch.ElapsedMilliseconds < 3000) ResolvePanelUrl("https://suporte.remote-help.example/");
+        }
+
+        /// <summary>The address the viewer uses for a panel address (TechnicianViewerForm.ResolveSmartUrl).</summary>
+        public static string ResolvePanelUrl(string url)
+        {
+            return (string)typeof(TechnicianViewerForm).GetMethod("ResolveSmartUrl", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { url });
         }
 
         /// <summary>A line typed at the stand-in's console, as the customer would.</summary>

@@ -111,7 +111,11 @@ namespace MeshAssistant.Tests
         /// <summary>Removes everything the program keeps in the registry.</summary>
         public static void ResetRegistry()
         {
-            Registry.CurrentUser.DeleteSubKeyTree(LanbetraSettings.RegistrySubKey, false);
+            // Values only: under Mono, deleting the key breaks it for the threads of earlier tests that
+            // still read the settings (the key is "marked for deletion").
+            foreach (string path in new[] { LanbetraSettings.RegistrySubKey, RecentConnectionsManager.RegistrySubKey })
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(path, true))
+                    if (key != null) foreach (string name in key.GetValueNames()) key.DeleteValue(name);
             LanbetraSettings.StartWithWindows = false;
         }
 
@@ -120,6 +124,9 @@ namespace MeshAssistant.Tests
             lock (typeof(Ui))
             {
                 if (host != null) return;
+                // Mono completes socket connects on pool threads, which it adds slowly past the core
+                // count, while tests and viewers keep some of them waiting.
+                ThreadPool.SetMinThreads(16, 16);
                 // Mono's X input method crashes now and then in XCreateIC under Xvfb.
                 Environment.SetEnvironmentVariable("MONO_WINFORMS_XIM_STYLE", "disabled");
                 // Under a bare Xvfb, Mono has no active window and key presses never reach a form's

@@ -6,25 +6,20 @@ namespace MeshAssistant.Tests
 {
     public class ViewerWindowTests
     {
-        private static string Resolve(string url)
-        {
-            return (string)typeof(TechnicianViewerForm).GetMethod("ResolveSmartUrl", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, new object[] { url });
-        }
-
         [Fact]
         public void PanelAddressesGoToPort3100OnlyWhileTheLocalPanelIsOnAndAnswers()
         {
             const string customers = "https://suporte.remote-help.example/api/customers";
             Ui.ResetRegistry();
             LanbetraSettings.LocalPanelEnabled = true;
-            Assert.Equal(customers, Resolve(customers));
+            Assert.Equal(customers, StandIn.ResolvePanelUrl(customers));
             var listener = new TcpListener(IPAddress.Loopback, 3100);
             listener.Start();
             try
             {
-                Assert.Equal("http://localhost:3100/api/customers", Resolve(customers));
+                Assert.Equal("http://localhost:3100/api/customers", StandIn.ResolvePanelUrl(customers));
                 LanbetraSettings.LocalPanelEnabled = false;
-                Assert.Equal(customers, Resolve(customers));
+                Assert.Equal(customers, StandIn.ResolvePanelUrl(customers));
             }
             finally { listener.Stop(); }
         }
