@@ -73,7 +73,7 @@ namespace MeshAssistant
             // The size of the short command: its 8-byte header plus the JPEG. For example, a
             // 1000-byte JPEG gives length 1016 and a value of 1008.
             int jpegLength = length - 8;
-            buffer[9] = 3; // jpegImage
+            buffer[9] = KvmProtocol.CmdTile;
             buffer[12] = (byte)((x >> 8) & 0xFF);
             buffer[13] = (byte)(x & 0xFF);
             buffer[14] = (byte)((y >> 8) & 0xFF);
@@ -84,7 +84,7 @@ namespace MeshAssistant
             // 32-bit size of the inner command.
             if (length > 65000)
             {
-                buffer[1] = 27; // extended frame command
+                buffer[1] = KvmProtocol.CmdJumbo;
                 buffer[3] = 8;
                 buffer[4] = (byte)((jpegLength >> 24) & 0xFF);
                 buffer[5] = (byte)((jpegLength >> 16) & 0xFF);

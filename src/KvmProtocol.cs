@@ -141,11 +141,11 @@ namespace MeshAssistant
             W16(msg, 2, msg.Length);
             W16(msg, 4, flags);
             // Coordinates are clamped to the 16-bit range 0..65535 that W16 can carry.
-            W16(msg, 6, Math.Max(0, Math.Min(AllDisplays, x)));
-            W16(msg, 8, Math.Max(0, Math.Min(AllDisplays, y)));
+            W16(msg, 6, Math.Max(0, Math.Min(0xFFFF, x)));
+            W16(msg, 8, Math.Max(0, Math.Min(0xFFFF, y)));
             // The mask sends a negative wheel delta as 16-bit two's complement, so -120 goes out
             // as 0xFF88.
-            if (hasWheel) W16(msg, 10, wheel & AllDisplays);
+            if (hasWheel) W16(msg, 10, wheel & 0xFFFF);
             return msg;
         }
 

@@ -39,7 +39,7 @@ namespace MeshAssistant
         private int lastDelayMs = -1;
         private long remoteCursorMovedAt = 0;
         private int[] displays = new int[0];
-        private int selectedDisplay = 0xFFFF;
+        private int selectedDisplay = KvmProtocol.AllDisplays;
         private int profile = 1;
         private readonly Stopwatch statsClock = Stopwatch.StartNew();
         private int framesInWindow = 0;
@@ -99,7 +99,7 @@ namespace MeshAssistant
 
             Panel bar = new Panel { Dock = DockStyle.Top, Height = 40, BackColor = Slate800 };
             lblStatus = new Label { Text = statusText, AutoEllipsis = true, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(12, 0, 0, 0), Font = new Font("Segoe UI", 9F), ForeColor = Slate300 };
-            lblStats = new Label { Text = "", Dock = DockStyle.Right, Width = 210, TextAlign = ContentAlignment.MiddleRight, Padding = new Padding(0, 0, MaxReconnectAttempts, 0), Font = new Font("Consolas", 8.5F), ForeColor = Slate300 };
+            lblStats = new Label { Text = "", Dock = DockStyle.Right, Width = 210, TextAlign = ContentAlignment.MiddleRight, Padding = new Padding(0, 0, 10, 0), Font = new Font("Consolas", 8.5F), ForeColor = Slate300 };
             btnEnd = MakeToolButton("Encerrar atendimento", Color.FromArgb(220, 38, 38), 160);
             btnEnd.Click += (s, e) => Close();
             btnFullScreen = MakeToolButton("Tela cheia (F11)", Slate700, 130);
@@ -296,12 +296,11 @@ namespace MeshAssistant
         private bool fullScreen = false;
         private static int ButtonFlag(MouseButtons button, bool down)
         {
-            // Button flags: left 2/4, right 8/16, middle 32/64 (down/up).
             switch (button)
             {
-                case MouseButtons.Left: return down ? 2 : 4;
-                case MouseButtons.Right: return down ? 8 : 16;
-                case MouseButtons.Middle: return down ? 32 : 64;
+                case MouseButtons.Left: return down ? KvmProtocol.MouseLeftDown : KvmProtocol.MouseLeftUp;
+                case MouseButtons.Right: return down ? KvmProtocol.MouseRightDown : KvmProtocol.MouseRightUp;
+                case MouseButtons.Middle: return down ? KvmProtocol.MouseMiddleDown : KvmProtocol.MouseMiddleUp;
                 default: return 0;
             }
         }
@@ -368,7 +367,7 @@ namespace MeshAssistant
         {
             if (data == "c" || data == "cr")
             {
-                Dictionary<string, object> options = new Dictionary<string, object> { { "type", "options" }, { "lanbetra", 2 } };
+                Dictionary<string, object> options = new Dictionary<string, object> { { "type", "options" }, { "lanbetra", KvmProtocol.ProtocolLevel } };
                 if (!string.IsNullOrEmpty(unattendedPassword)) options["password"] = unattendedPassword;
                 socket.SendText(new JavaScriptSerializer().Serialize(options));
                 socket.SendText("2");
@@ -400,7 +399,7 @@ namespace MeshAssistant
             if (msg == null) return;
             switch (msg.Command)
             {
-                case 7: // screen size
+                case KvmProtocol.CmdScreenSize:
                     lock (frameLock)
                     {
                         // The agent can switch monitors and resolution without reconnecting.
@@ -414,17 +413,17 @@ namespace MeshAssistant
                     SetStatus("Controlando o computador remoto — " + msg.Width + " x " + msg.Height);
                     break;
 
-                case 3: // image tile
+                case KvmProtocol.CmdTile:
                     DrawTile(data, msg);
                     break;
 
-                case 90: // end of frame
+                case KvmProtocol.CmdFrameEnd:
                     socket.SendBinary(KvmProtocol.FrameAck(msg.Sequence), 0, 8);
                     System.Threading.Interlocked.Increment(ref framesInWindow);
                     lastDelayMs = msg.DelayMs;
                     break;
 
-                case 93: // remote cursor position
+                case KvmProtocol.CmdCursorPosition:
                     lock (frameLock)
                     {
                         AddDirty(CursorBox(remoteCursor));
@@ -434,12 +433,12 @@ namespace MeshAssistant
                     }
                     break;
 
-                case 88: // cursor shape
+                case KvmProtocol.CmdCursorShape:
                     Cursor shape = CursorFromType(msg.CursorType);
                     try { BeginInvoke(new Action(() => { canvas.Cursor = shape; })); } catch { }
                     break;
 
-                case 11: // display list
+                case KvmProtocol.CmdDisplays:
                     displays = msg.Displays ?? new int[0];
                     selectedDisplay = msg.SelectedDisplay;
                     try { BeginInvoke(new Action(() => UpdateMonitorButton())); } catch { }
