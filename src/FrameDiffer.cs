@@ -39,7 +39,7 @@ namespace MeshAssistant
         {
             int tilesX = TilesAcross(width);
             int tilesY = TilesAcross(height);
-            int tileCount = 0;
+            int dirtyCount = 0;
             for (int ty = 0; ty < tilesY; ty++)
             {
                 int y = ty * TileSize;
@@ -65,10 +65,10 @@ namespace MeshAssistant
                         }
                     }
                     changed[ty * tilesX + tx] = dirty;
-                    if (dirty) tileCount++;
+                    if (dirty) dirtyCount++;
                 }
             }
-            return tileCount;
+            return dirtyCount;
         }
 
         /// <summary>
@@ -108,18 +108,18 @@ namespace MeshAssistant
                 }
 
                 // Extend or close the run rectangles that were active in the previous tile row.
-                foreach (Rectangle active_ in active)
+                foreach (Rectangle rect in active)
                 {
                     int continuation = -1;
                     // A rectangle already at the height cap is emitted. A matching run in this row
                     // then starts a new rectangle below it.
-                    if (active_.Height < maxTileRows)
+                    if (rect.Height < maxTileRows)
                     {
                         for (int i = 0; i < runs.Count; i++)
                         {
                             // Only an exact X and width match continues a rectangle. A run that
                             // overlaps only partly becomes a new rectangle.
-                            if (runs[i].X == active_.X && runs[i].Width == active_.Width)
+                            if (runs[i].X == rect.X && runs[i].Width == rect.Width)
                             {
                                 continuation = i;
                                 break;
@@ -128,12 +128,12 @@ namespace MeshAssistant
                     }
                     if (continuation >= 0)
                     {
-                        runs[continuation] = new Rectangle(active_.X, active_.Y, active_.Width, active_.Height + 1);
+                        runs[continuation] = new Rectangle(rect.X, rect.Y, rect.Width, rect.Height + 1);
                     }
                     else
                     {
                         // Rectangles stay in tile units until here.
-                        rects.Add(ToPixels(active_, width, height));
+                        rects.Add(ToPixels(rect, width, height));
                     }
                 }
 

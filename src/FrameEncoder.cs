@@ -72,7 +72,7 @@ namespace MeshAssistant
         {
             // The size of the short command: its 8-byte header plus the JPEG. For example, a
             // 1000-byte JPEG gives length 1016 and a value of 1008.
-            int jpegLength = length - 8;
+            int commandLength = length - 8;
             buffer[9] = KvmProtocol.CmdTile;
             buffer[12] = (byte)((x >> 8) & 0xFF);
             buffer[13] = (byte)(x & 0xFF);
@@ -86,20 +86,20 @@ namespace MeshAssistant
             {
                 buffer[1] = KvmProtocol.CmdJumbo;
                 buffer[3] = 8;
-                buffer[4] = (byte)((jpegLength >> 24) & 0xFF);
-                buffer[5] = (byte)((jpegLength >> 16) & 0xFF);
-                buffer[6] = (byte)((jpegLength >> 8) & 0xFF);
-                buffer[7] = (byte)(jpegLength & 0xFF);
+                buffer[4] = (byte)((commandLength >> 24) & 0xFF);
+                buffer[5] = (byte)((commandLength >> 16) & 0xFF);
+                buffer[6] = (byte)((commandLength >> 8) & 0xFF);
+                buffer[7] = (byte)(commandLength & 0xFF);
                 var whole = new byte[length];
                 Buffer.BlockCopy(buffer, 0, whole, 0, length);
                 return whole;
             }
 
             // Short form: the command starts at byte 8, and bytes 0-7 are dropped.
-            buffer[10] = (byte)((jpegLength >> 8) & 0xFF);
-            buffer[11] = (byte)(jpegLength & 0xFF);
-            var command = new byte[jpegLength];
-            Buffer.BlockCopy(buffer, 8, command, 0, jpegLength);
+            buffer[10] = (byte)((commandLength >> 8) & 0xFF);
+            buffer[11] = (byte)(commandLength & 0xFF);
+            var command = new byte[commandLength];
+            Buffer.BlockCopy(buffer, 8, command, 0, commandLength);
             return command;
         }
     }

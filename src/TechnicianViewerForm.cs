@@ -303,10 +303,10 @@ namespace MeshAssistant
 
                     var dataObj = resp["data"] as Dictionary<string, object>;
                     string sessId = dataObj != null && dataObj.ContainsKey("sessionId") ? dataObj["sessionId"].ToString() : "";
-                    string cb = dataObj != null && dataObj.ContainsKey("state") ? dataObj["state"].ToString() : "";
+                    string sessionState = dataObj != null && dataObj.ContainsKey("state") ? dataObj["state"].ToString() : "";
                     string directToken = dataObj != null && dataObj.ContainsKey("directToken") ? dataObj["directToken"].ToString() : "";
 
-                    if (cb == "APPROVED")
+                    if (sessionState == "APPROVED")
                     {
                         this.BeginInvoke(new Action(() =>
                         {
@@ -591,10 +591,10 @@ namespace MeshAssistant
                         var resp = ser.Deserialize<Dictionary<string, object>>(json);
                         if (resp != null && resp.ContainsKey("data"))
                         {
-                            var r = resp["data"] as Dictionary<string, object>;
-                            if (r != null)
+                            var customer = resp["data"] as Dictionary<string, object>;
+                            if (customer != null)
                             {
-                                var compsArr = r.ContainsKey("computers") ? r["computers"] as object[] ?? (r["computers"] as System.Collections.ArrayList)?.ToArray() : null;
+                                var compsArr = customer.ContainsKey("computers") ? customer["computers"] as object[] ?? (customer["computers"] as System.Collections.ArrayList)?.ToArray() : null;
                                 if (compsArr == null) compsArr = new object[0];
 
                                 if (!pnlList.IsDisposed && pnlList.IsHandleCreated)
