@@ -162,25 +162,27 @@ namespace MeshAssistant
         {
             string target = "http://localhost:3100/versoes";
             bool localUp = false;
-            if (LanbetraSettings.LocalPanelEnabled) try
+            if (LanbetraSettings.LocalPanelEnabled)
             {
-                using (TcpClient tc = new TcpClient())
+                try
                 {
-                    // Blocks the calling UI thread for up to 800 ms. Disposing the client abandons
-                    // an attempt that is still pending.
-                    var result = tc.BeginConnect("127.0.0.1", 3100, null, null);
-                    bool success = result.AsyncWaitHandle.WaitOne(800);
-                    if (success)
+                    using (TcpClient tc = new TcpClient())
                     {
-                        // The wait also ends when the connect is refused; EndConnect then throws.
-                        tc.EndConnect(result);
-                        localUp = true;
+                        // Blocks the calling UI thread for up to 800 ms. Disposing the client abandons
+                        // an attempt that is still pending.
+                        var result = tc.BeginConnect("127.0.0.1", 3100, null, null);
+                        if (result.AsyncWaitHandle.WaitOne(800))
+                        {
+                            // The wait also ends when the connect is refused; EndConnect then throws.
+                            tc.EndConnect(result);
+                            localUp = true;
+                        }
                     }
                 }
-            }
-            catch (Exception)
-            {
-                localUp = false;
+                catch (Exception)
+                {
+                    localUp = false;
+                }
             }
 
             if (!localUp)

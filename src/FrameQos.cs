@@ -117,7 +117,7 @@ namespace MeshAssistant
             lock (sync)
             {
                 // Unsigned subtraction keeps the count right across wraparound.
-                if (sentSequence - ackedSequence < (uint)MaxInFlight) return false;
+                if (sentSequence - ackedSequence < MaxInFlight) return false;
                 if ((Stopwatch.GetTimestamp() - lastAckTicks) * 1000.0 / Stopwatch.Frequency < StallResetMs) return true;
                 // Stalled: no acknowledgement for too long.
                 // Reset so frames are not held back indefinitely.

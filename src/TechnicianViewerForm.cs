@@ -144,7 +144,7 @@ namespace MeshAssistant
             };
             cardManual.Controls.Add(lblPasswordDesc);
 
-            btnConnect = MakeBtn("Conectar ao Computador", Color.FromArgb(16, 185, 129), Color.White, new Point(16, 170), new Size(392, 44), 10.5F, new EventHandler((s, ev) => { BtnConnect_Click(s, ev); }));
+            btnConnect = MakeBtn("Conectar ao Computador", Color.FromArgb(16, 185, 129), Color.White, new Point(16, 170), new Size(392, 44), 10.5F, BtnConnect_Click);
             cardManual.Controls.Add(btnConnect);
             this.AcceptButton = btnConnect;
 
@@ -170,14 +170,14 @@ namespace MeshAssistant
             };
             cardRecent.Controls.Add(lblRecentTitle);
 
-            var btnClearRecent = MakeBtn("Limpar tudo", Color.FromArgb(15, 23, 42), Color.FromArgb(148, 163, 184), new Point(316, 8), new Size(92, 22), 7.5F, new EventHandler((s, ev) =>
+            var btnClearRecent = MakeBtn("Limpar tudo", Color.FromArgb(15, 23, 42), Color.FromArgb(148, 163, 184), new Point(316, 8), new Size(92, 22), 7.5F, (s, ev) =>
             {
                 if (MessageBox.Show("Deseja realmente limpar todo o histórico de conexões recentes?", "Limpar Histórico", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 {
                     RecentConnectionsManager.ClearAll();
                     RenderRecentConnections();
                 }
-            }));
+            });
             cardRecent.Controls.Add(btnClearRecent);
 
             pnlRecentList = new Panel
@@ -192,14 +192,14 @@ namespace MeshAssistant
             mainPanel.Controls.Add(cardRecent);
 
             // Footer
-            var btnWebConsole = MakeBtn("Abrir Central de Suporte Completa (Web)", Color.FromArgb(37, 99, 235), Color.White, new Point(18, 514), new Size(424, 34), 9F, new EventHandler((s, ev) => { 
+            var btnWebConsole = MakeBtn("Abrir Central de Suporte Completa (Web)", Color.FromArgb(37, 99, 235), Color.White, new Point(18, 514), new Size(424, 34), 9F, (s, ev) => { 
                 OpenWebUrl(ResolveSmartUrl(LanbetraSecurity.ViewerDashboardUrl)); 
-            }));
+            });
             mainPanel.Controls.Add(btnWebConsole);
 
-            var btnChangelog = MakeBtn("Ver Novidades e Versões (v0.5.0)", Color.FromArgb(51, 65, 85), Color.FromArgb(226, 232, 240), new Point(18, 554), new Size(424, 30), 8.5F, new EventHandler((s, ev) => { 
+            var btnChangelog = MakeBtn("Ver Novidades e Versões (v0.5.0)", Color.FromArgb(51, 65, 85), Color.FromArgb(226, 232, 240), new Point(18, 554), new Size(424, 30), 8.5F, (s, ev) => { 
                 new ChangelogForm().ShowDialog(this); 
-            }));
+            });
             mainPanel.Controls.Add(btnChangelog);
 
             var lblSupport = new Label
@@ -217,7 +217,7 @@ namespace MeshAssistant
             };
             mainPanel.Controls.Add(lblSupport);
 
-            var btnClose = MakeBtn("Fechar", Color.FromArgb(30, 41, 59), Color.FromArgb(203, 213, 225), new Point(18, 614), new Size(424, 30), 9F, new EventHandler((s, ev) => this.Close()));
+            var btnClose = MakeBtn("Fechar", Color.FromArgb(30, 41, 59), Color.FromArgb(203, 213, 225), new Point(18, 614), new Size(424, 30), 9F, (s, ev) => this.Close());
             mainPanel.Controls.Add(btnClose);
 
             this.Controls.Add(mainPanel);
@@ -413,16 +413,19 @@ namespace MeshAssistant
             bool localActive = false;
             // Only a local panel turned on in the settings is used. A refused connect also ends
             // the wait, so EndConnect tells whether it answered.
-            if (LanbetraSettings.LocalPanelEnabled) try
+            if (LanbetraSettings.LocalPanelEnabled)
             {
-                using (var tc = new TcpClient())
+                try
                 {
-                    var iar = tc.BeginConnect("127.0.0.1", 3100, null, null);
-                    localActive = iar.AsyncWaitHandle.WaitOne(600);
-                    if (localActive) tc.EndConnect(iar);
+                    using (var tc = new TcpClient())
+                    {
+                        var iar = tc.BeginConnect("127.0.0.1", 3100, null, null);
+                        localActive = iar.AsyncWaitHandle.WaitOne(600);
+                        if (localActive) tc.EndConnect(iar);
+                    }
                 }
+                catch (Exception) { localActive = false; }
             }
-            catch (Exception) { localActive = false; }
 
             if (localActive && originalUrl.Contains("suporte.remote-help.example"))
             {
@@ -486,7 +489,7 @@ namespace MeshAssistant
                 BackColor = Color.FromArgb(30, 41, 59),
                 Visible = false
             };
-            var btnAddComp = MakeBtn("+ Cadastrar Equipamento", Color.FromArgb(37, 99, 235), Color.White, new Point(16, 8), new Size(392, 28), 8.5F, new EventHandler((s, ev) => ShowAddComputerModal()));
+            var btnAddComp = MakeBtn("+ Cadastrar Equipamento", Color.FromArgb(37, 99, 235), Color.White, new Point(16, 8), new Size(392, 28), 8.5F, (s, ev) => ShowAddComputerModal());
             pnlClientComputers.Controls.Add(btnAddComp);
 
             var pnlList = new Panel
@@ -658,11 +661,11 @@ namespace MeshAssistant
                                             };
                                             row.Controls.Add(lblOs);
 
-                                            var btnConn = MakeBtn("⚡ Conectar", Color.FromArgb(16, 185, 129), Color.White, new Point(256, 7), new Size(100, 26), 8F, new EventHandler((s, ev) =>
+                                            var btnConn = MakeBtn("⚡ Conectar", Color.FromArgb(16, 185, 129), Color.White, new Point(256, 7), new Size(100, 26), 8F, (s, ev) =>
                                             {
                                                 string target = !string.IsNullOrEmpty(cHost) ? cHost : cId;
                                                 ExecuteConnect(target, GetPassword());
-                                            }));
+                                            });
                                             row.Controls.Add(btnConn);
 
                                             pnlList.Controls.Add(row);

@@ -52,8 +52,7 @@ namespace MeshAssistant
         public static void ApplyPerformanceSettings(ref int compression, ref int frameRate)
         {
             // Modes outside 0 to 2 leave both ref values as the caller passed them.
-            int mode = LanbetraSettings.PerformanceMode;
-            switch (mode)
+            switch (LanbetraSettings.PerformanceMode)
             {
                 // Each recognized mode sets both values together.
                 case 0: // Modo Rápido

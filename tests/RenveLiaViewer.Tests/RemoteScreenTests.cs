@@ -6,7 +6,7 @@ using Xunit;
 
 namespace MeshAssistant.Tests
 {
-    /// <summary>Jobs 5 to 8: RemoteDesktopForm, opened by the viewer, against the stand-in relay and computer.</summary>
+    /// <summary>RemoteDesktopForm, opened by the viewer, against the stand-in relay and computer.</summary>
     [Collection("stand-in")]
     public class RemoteScreenTests : IDisposable
     {

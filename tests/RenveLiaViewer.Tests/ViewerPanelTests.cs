@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MeshAssistant.Tests
 {
-    /// <summary>Jobs 1 to 3: TechnicianViewerForm against the stand-in support panel.</summary>
+    /// <summary>TechnicianViewerForm against the stand-in support panel.</summary>
     [Collection("stand-in")]
     public class ViewerPanelTests : IDisposable
     {
