@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using System.Drawing;
-using System.Net.Sockets;
 
 namespace MeshAssistant
 {
@@ -161,29 +160,8 @@ namespace MeshAssistant
         private static void OpenChangelogWeb()
         {
             string target = "http://localhost:3100/versoes";
-            bool localUp = false;
-            if (LanbetraSettings.LocalPanelEnabled)
-            {
-                try
-                {
-                    using (TcpClient tc = new TcpClient())
-                    {
-                        // Blocks the calling UI thread for up to 800 ms. Disposing the client abandons
-                        // an attempt that is still pending.
-                        var result = tc.BeginConnect("127.0.0.1", 3100, null, null);
-                        if (result.AsyncWaitHandle.WaitOne(800))
-                        {
-                            // The wait also ends when the connect is refused; EndConnect then throws.
-                            tc.EndConnect(result);
-                            localUp = true;
-                        }
-                    }
-                }
-                catch (Exception)
-                {
-                    localUp = false;
-                }
-            }
+            // Blocks the calling UI thread for up to 800 ms.
+            bool localUp = LanbetraSecurity.LocalPanelAnswers(800);
 
             if (!localUp)
             {

@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using System.Text;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Web.Script.Serialization;
 using System.Collections.Generic;
 using System.Threading;
@@ -410,22 +409,7 @@ namespace MeshAssistant
         private static string ResolveSmartUrl(string originalUrl)
         {
             if (string.IsNullOrEmpty(originalUrl)) return originalUrl;
-            bool localActive = false;
-            // Only a local panel turned on in the settings is used. A refused connect also ends
-            // the wait, so EndConnect tells whether it answered.
-            if (LanbetraSettings.LocalPanelEnabled)
-            {
-                try
-                {
-                    using (var tc = new TcpClient())
-                    {
-                        var iar = tc.BeginConnect("127.0.0.1", 3100, null, null);
-                        localActive = iar.AsyncWaitHandle.WaitOne(600);
-                        if (localActive) tc.EndConnect(iar);
-                    }
-                }
-                catch (Exception) { localActive = false; }
-            }
+            bool localActive = LanbetraSecurity.LocalPanelAnswers(600);
 
             if (localActive && originalUrl.Contains("suporte.remote-help.example"))
             {
